@@ -66,4 +66,13 @@ namespace SoDQuickMenu
         // The mod that registered it, for pages to be laid out by.
         public string Mod = "";
     }
+
+    // The keyboard as the menu reads it.
+    internal static class Keys
+    {
+        // True in the frame the key is pressed.
+        public static bool Down(KeyCode key) => Input.GetKeyDown(key);
+        // True while the key is held.
+        public static bool Held(KeyCode key) => Input.GetKey(key);
+    }
 }
