@@ -112,7 +112,7 @@ namespace Torch
     {
         internal static ManualLogSource L;
         internal static bool Lit;
-        internal static int Flares = 3;
+        internal static int Flares = 3, Signals;
 
         public override void Load()
         {
@@ -131,7 +131,7 @@ namespace Torch
             ("torch.flare", (Func<string>)(() => $"Flare ({TorchPlugin.Flares} left)"),
                 (Action)(() => TorchPlugin.L.LogInfo($"a flare goes up, {--TorchPlugin.Flares} left"))),
             ("torch.signal", (Func<string>)(() => "Signal"),
-                (Action)(() => TorchPlugin.L.LogInfo("three short flashes")), "Signals"),
+                (Action)(() => TorchPlugin.L.LogInfo($"three short flashes, signal {++TorchPlugin.Signals} sent")), "Signals"),
         };
     }
 }
