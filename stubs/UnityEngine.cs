@@ -67,7 +67,7 @@ namespace UnityEngine
             if (c is Transform t)
             {
                 t.parent = transform.parent;
-                transform.destroyed = true;
+                Live.Remove(transform);
                 components.Remove(transform);
                 transform = t;
             }

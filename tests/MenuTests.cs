@@ -284,10 +284,11 @@ namespace QuickMenuTests
             game = GameButton();
             Key(KeyCode.G);
             wedge = Shown().First(s => s.box == "Entry0").text;
-            Assert.Equal(new Color(0.08f, 0.06f, 0.10f, 0.92f), wedge.transform.parent.GetComponent<Image>().color);
+            panel = wedge.transform.parent.GetComponent<Image>();
+            Assert.Equal(new Color(0.08f, 0.06f, 0.10f, 0.92f), panel.color);
             Assert.Equal(new Color(1f, 0.55f, 0.65f, 1f), Shown().Single(s => s.box == "Title").text.color);
             Assert.Same(game.text.font, wedge.font);
-            Assert.Null(wedge.transform.parent.GetComponent<Image>().sprite);
+            Assert.Null(panel.sprite);
             Assert.Contains("A or click to use, B to close", Text("Hint"));
 
             Start(pad: new Joystick("DualSense Wireless Controller", "Sony DualSense"));
