@@ -427,7 +427,9 @@ namespace SoDQuickMenu
             if (ev != null)
             {
                 heldEvents = ev;
-                savedNav = ev.sendNavigationEvents;
+                // If the menu is reopened before the restore ran, navigation is already the
+                // menu's false. The value saved at the first opening is kept instead.
+                if (!restoring) savedNav = ev.sendNavigationEvents;
                 // Navigation is switched off only while the menu is open, and Restore puts the
                 // saved value back on the same event system.
                 ev.sendNavigationEvents = false;
@@ -453,7 +455,8 @@ namespace SoDQuickMenu
                 c.enableInput = false;
             }
             // Reopening cancels the pending restore, so the controls stay held until the next
-            // Close.
+            // Close. A cursor freed by that earlier opening is still the menu's.
+            bool cursorHeld = restoring && froze;
             restoring = false;
 
             // Away from the case board the player stops moving and looking, and the cursor is freed.
@@ -464,7 +467,7 @@ namespace SoDQuickMenu
                 Player.Instance.EnablePlayerMouseLook(false, false);
                 // The cursor state is saved only when it is changed, and Restore puts it back only
                 // in that same case.
-                savedVisible = Cursor.visible; savedLock = Cursor.lockState;
+                if (!cursorHeld) { savedVisible = Cursor.visible; savedLock = Cursor.lockState; }
                 Cursor.visible = true; Cursor.lockState = CursorLockMode.None;
             }
             Plugin.L.LogInfo($"[QUICK] opened with {visible.Count} entries" +

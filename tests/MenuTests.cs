@@ -399,7 +399,7 @@ namespace QuickMenuTests
             Key(KeyCode.Escape);
             Input.Hold(KeyCode.Return, false);
             Step();
-            Assert.True(InputController.Instance.enableInput);
+            Assert.True(InputController.Instance.enableInput && UnityEngine.EventSystems.EventSystem.current.sendNavigationEvents);
 
             // A switch that turns input off again soon after is told of in the log.
             InputController.Instance.enableInput = false;
