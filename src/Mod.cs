@@ -13,11 +13,11 @@ using Rewired;
 
 namespace SoDQuickMenu
 {
-    [BepInPlugin("alnotra.sod.quickmenu", "Quick Menu", "1.1.0")]
+    [BepInPlugin("alnotra.sod.quickmenu", "Quick Menu", VER)]
     public sealed class Plugin : BasePlugin
     {
         /// <summary>
-        /// Keep this in step with the version in the BepInPlugin attribute above.
+        /// The version, as the BepInPlugin attribute above gives it.
         /// </summary>
         public const string VER = "1.1.0";
         internal static BepInEx.Logging.ManualLogSource L;
