@@ -63,10 +63,10 @@ namespace SoDQuickMenu
         private Vector2 mouseAtOpen;
         private EventSystem heldEvents;
         private bool savedNav;
-                /// <summary>
-                /// -1 means nothing picked, or a button not found yet.
-                /// </summary>
-                private int pick = -1, padDown = -1, padX = -1, padY = -1;
+        /// <summary>
+        /// -1 means nothing picked, or a button not found yet.
+        /// </summary>
+        private int pick = -1, padDown = -1, padX = -1, padY = -1;
         /// <summary>
         /// -9 lies far enough in the past that no press pairs with it.
         /// </summary>
@@ -167,7 +167,7 @@ namespace SoDQuickMenu
             catch { }
             try { if (InteractionController.Instance != null && InteractionController.Instance.dialogMode) return false; }
             catch { }
-            return UnityEngine.EventSystems.EventSystem.current?.currentSelectedGameObject == null;
+            return EventSystem.current?.currentSelectedGameObject == null;
         }
 
         // The controls are only given back once the buttons that closed the menu are let go,
@@ -362,7 +362,7 @@ namespace SoDQuickMenu
             }
             // A single page that is only "Main" loses its title, so no tabs are built and it does
             // not count as a remembered named page.
-            if (pages.Count == 1 && pages[0].title == "Main") pages[0] = ("", pages[0].Item2);
+            if (pages.Count == 1 && pages[0].title == "Main") pages[0] = ("", pages[0].items);
             // With nothing visible there is still one empty page, so ShowPage and Build always
             // have a page to draw.
             if (pages.Count == 0) pages.Add(("", new List<Entry>()));
@@ -480,7 +480,7 @@ namespace SoDQuickMenu
             if (root != null) root.SetActive(false);
             // The game's own state wins again, but on the next frame, once the button that
             // closed this menu can no longer press and hold its keys.
-            try { restoring = true; } catch { }
+            restoring = true;
         }
 
         private void Restore()
@@ -906,20 +906,15 @@ namespace SoDQuickMenu
                 if (best == null) { Plugin.L.LogInfo("[QUICK] no game menu button found, keeping the red look"); return; }
 
                 font = best.text.font;
-                
+
                 if (!game) { Plugin.L.LogInfo($"[QUICK] red look with the game font '{font.name}' from '{bestPath}'"); return; }
-                // back and text are only written to the log.
-                var back = best.background.color;
                 Panel = new Color(0.10f, 0.07f, 0.22f, 0.94f);
                 Lit = new Color(0.40f, 0.08f, 0.20f, 0.97f);
                 Ink = InkLit = Color.white;
                 Edge = new Color(1f, 0.42f, 0.58f, 1f);
                 EdgeDim = new Color(0.60f, 0.16f, 0.24f, 0.80f);
-                var text = best.text.color;
                 shape = best.background.sprite;
-                font = best.text.font;
-                
-                Plugin.L.LogInfo($"[QUICK] game look from '{bestPath}' score {bestScore}: panel {back}, text {text}, lit {Lit}, sprite '{shape.name}', font '{font.name}'");
+                Plugin.L.LogInfo($"[QUICK] game look from '{bestPath}' score {bestScore}: panel {best.background.color}, text {best.text.color}, lit {Lit}, sprite '{shape.name}', font '{font.name}'");
             }
             catch (Exception e) { Plugin.L.LogWarning("[QUICK] game look failed, keeping the red look: " + e.Message); }
         }
@@ -946,7 +941,7 @@ namespace SoDQuickMenu
                     var img = b == null ? null : b.background;
                     if (img == null || img.sprite == null || img.type != Image.Type.Sliced) continue;
                     // A border of all zeros would stretch the corners like a plain image.
-                    if (img.sprite.border.sqrMagnitude < 1f) continue;                // sliced without borders stretches again
+                    if (img.sprite.border.sqrMagnitude < 1f) continue;
                     string n = (img.sprite.name + " " + img.gameObject.name).ToLowerInvariant();
                     if (n.Contains("highlight") || n.Contains("pointer") || n.Contains("select")
                         || n.Contains("outline") || n.Contains("frame") || n.Contains("corner")) continue;
