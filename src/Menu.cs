@@ -203,14 +203,14 @@ namespace SoDQuickMenu
         // The assemblies of all plugins BepInEx has loaded.
         static List<Assembly> PluginAssemblies()
         {
-            var outp = new List<Assembly>();
+            var assemblies = new List<Assembly>();
             foreach (var info in IL2CPPChainloader.Instance.Plugins.Values)
             {
                 var a = info?.Instance?.GetType().Assembly;
                 // An assembly that holds several plugins is scanned only once.
-                if (a != null && !outp.Contains(a)) outp.Add(a);
+                if (a != null && !assemblies.Contains(a)) assemblies.Add(a);
             }
-            return outp;
+            return assemblies;
         }
 
         static void ScanOne(Assembly asm)
@@ -318,7 +318,7 @@ namespace SoDQuickMenu
                 return;
             }
 
-            bool one = mode.Equals("OnePerMod", StringComparison.OrdinalIgnoreCase);
+            bool onePerMod = mode.Equals("OnePerMod", StringComparison.OrdinalIgnoreCase);
             var order = new List<string>();
             var by = new Dictionary<string, List<Entry>>();
             var hasOwn = new HashSet<string>();
@@ -345,7 +345,7 @@ namespace SoDQuickMenu
                 // Groups that name their own page never mix into the main page. With max 10 and 25
                 // filler entries, a mod with 4 stays on the main page, while one with 21 gets
                 // pages "B 1", "B 2" and "B 3" of 10, 10 and 1.
-                if (hasOwn.Contains(g) || one) overflow.Add(g);
+                if (hasOwn.Contains(g) || onePerMod) overflow.Add(g);
                 else if (filler <= max || by[g].Count <= max / 2) mains.AddRange(by[g]);
                 else overflow.Add(g);
             }
@@ -790,15 +790,15 @@ namespace SoDQuickMenu
 
             int n = shown.Count;
             // Small rings sit closer to the middle.
-            float dx = n <= 2 ? 200f : (n <= 8 ? 300f : 340f);
+            float radiusY = n <= 2 ? 200f : (n <= 8 ? 300f : 340f);
             // With more than six entries the ring widens sideways so that neighbouring wedges do not overlap.
-            float dy = n <= 6 ? dx : Mathf.Max(dx, (380f / Mathf.Max(0.2f, Mathf.Sin(Mathf.PI / n)) * 0.5f + 10f));
+            float radiusX = n <= 6 ? radiusY : Mathf.Max(radiusY, (380f / Mathf.Max(0.2f, Mathf.Sin(Mathf.PI / n)) * 0.5f + 10f));
             for (int i = 0; i < n; i++)
             {
                 float a = i * (360f / n) * Mathf.Deg2Rad;
-                // x is scaled by dy and y by dx. Entry 0 sits at the top and the rest go
-                // clockwise, the same order Steer uses for pick.
-                var pos = new Vector2(Mathf.Sin(a) * dy, Mathf.Cos(a) * dx);
+                // Entry 0 sits at the top and the rest go clockwise, the same order Steer uses for
+                // pick.
+                var pos = new Vector2(Mathf.Sin(a) * radiusX, Mathf.Cos(a) * radiusY);
 
                 var panel = Box(root.transform, "Entry" + i, pos, new Vector2(340, 84), Panel);
                 var img = panel.GetComponent<Image>();
@@ -817,10 +817,10 @@ namespace SoDQuickMenu
                 slots.Add((img, text, edge));
             }
 
-            BuildTabs(dx);
+            BuildTabs(radiusY);
 
-            title.rectTransform.anchoredPosition = new Vector2(0, dx + (pages.Count > 1 ? 185f : 120f));
-            hint.rectTransform.anchoredPosition = new Vector2(0, -dx - 120f);
+            title.rectTransform.anchoredPosition = new Vector2(0, radiusY + (pages.Count > 1 ? 185f : 120f));
+            hint.rectTransform.anchoredPosition = new Vector2(0, -radiusY - 120f);
             hint.text = n == 0 ? "Nothing to do here right now"
                 : "Point with a stick or the mouse\n" + (PlayStation() ? "Cross or click to use, Circle to close" : "A or click to use, B to close");
             if (pages.Count > 1) hint.text += "\n" + (PlayStation() ? "L1 / R1" : "LB / RB") + ", Q / E or the wheel: change page";
@@ -865,11 +865,11 @@ namespace SoDQuickMenu
                 tabs.Add((box, img, label));
             }
 
-            bool s2 = PlayStation();
+            bool sony = PlayStation();
             var l1 = Text(root.transform, "TabLeft", new Vector2(x0 - 50f, y), new Vector2(80, 52), 26);
-            l1.text = s2 ? "L1" : "LB"; l1.color = Edge;
+            l1.text = sony ? "L1" : "LB"; l1.color = Edge;
             var r1 = Text(root.transform, "TabRight", new Vector2(x0 + n * w + (n - 1) * gap + 50f, y), new Vector2(80, 52), 26);
-            r1.text = s2 ? "R1" : "RB"; r1.color = Edge;
+            r1.text = sony ? "R1" : "RB"; r1.color = Edge;
             tabExtras.Add(l1.gameObject);
             tabExtras.Add(r1.gameObject);
         }
@@ -983,18 +983,18 @@ namespace SoDQuickMenu
             rt.pivot = new Vector2(0.5f, 0.5f);
             rt.anchoredPosition = pos;
             rt.sizeDelta = size;
-            var t2 = go.AddComponent<TextMeshProUGUI>();
-            if (font != null) t2.font = font;
-            t2.fontSize = fontSize;
+            var label = go.AddComponent<TextMeshProUGUI>();
+            if (font != null) label.font = font;
+            label.fontSize = fontSize;
             // Text shrinks to fit, between 12 and the given size.
-            t2.enableAutoSizing = true;
-            t2.fontSizeMin = 12;
-            t2.fontSizeMax = fontSize;
-            t2.alignment = TextAlignmentOptions.Center;
-            t2.color = Color.white;
+            label.enableAutoSizing = true;
+            label.fontSizeMin = 12;
+            label.fontSizeMax = fontSize;
+            label.alignment = TextAlignmentOptions.Center;
+            label.color = Color.white;
             // Labels take no raycasts, so only the boxes under them can be hit.
-            t2.raycastTarget = false;
-            return t2;
+            label.raycastTarget = false;
+            return label;
         }
     }
 }
